@@ -269,7 +269,7 @@ namespace SettService.Module.SysInit
                     flow.ConfigInfo,
                     flow.T2Context,
                     flow.PubInfo,
-                    out errorInfo) == InitStatus.Yes)
+                    out errorInfo) == SysInitStatusCheckResult.Failed)
                 {
                     FlowCheckResult fcr = new FlowCheckResult();
                     fcr.FlowId = flow.FlowId;
