@@ -1,4 +1,4 @@
-// 替身：证券清算功能 SDK（SettService.SDK.Secu）的请求类型；功能由清算后台替身 SettBackEnd 应答。
+// 替身：证券清算功能 SDK（SettService.SDK.Secu）的请求类型（参数初始化与公共 SDK 同一请求）；功能由清算后台替身 SettBackEnd 应答。
 using SettService.Net.T2;
 
 namespace SettService.SDK.Secu
@@ -33,20 +33,10 @@ namespace SettService.SDK.Secu
     {
     }
 
-    public class SettArg_SysInitRequest
-    {
-        public int InitDate { get; set; }
-        public int PrevDate { get; set; }
-        public int BatchNo { get; set; }
-        public int Pos { get; set; }
-        public char SettSystemType { get; set; }
-        public char SettSystemMode { get; set; }
-    }
-
     /// <summary>
     /// 证券清算参数初始化（第 Pos 部分）
     /// </summary>
-    public class SettArg_SysInitFunc : T2Func<SettArg_SysInitRequest, object>
+    public class SettArg_SysInitFunc : T2Func<SettService.SDK.Pub.SettArg_SysInitRequest, object>
     {
     }
 
