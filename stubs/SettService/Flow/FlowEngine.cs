@@ -84,18 +84,12 @@ namespace SettService.Flow
 
         public void AddObject(object value)
         {
-            lock (objects)
-            {
-                objects.Add(value);
-            }
+            objects.Add(value);
         }
 
         public T GetObject<T>() where T : class
         {
-            lock (objects)
-            {
-                return objects.OfType<T>().LastOrDefault();
-            }
+            return objects.OfType<T>().LastOrDefault();
         }
     }
 
@@ -113,10 +107,7 @@ namespace SettService.Flow
 
         public void WriteLog(ILogObject log)
         {
-            lock (output)
-            {
-                output.WriteLine("[日志 {0}] {1} {2}：{3}", log.Level, log.Provider, log.Stage, log.Content);
-            }
+            output.WriteLine("[日志 {0}] {1} {2}：{3}", log.Level, log.Provider, log.Stage, log.Content);
         }
     }
 

@@ -142,9 +142,12 @@ namespace SettService.Net.T2
                     break;
                 case SettUft_SysInitSerialCounterResetFunc f:
                     UftNode node = FindNode(f);
-                    foreach (string counter in node == null ? new List<string>() : node.SerialCounters.Keys.ToList())
+                    if (node != null)
                     {
-                        node.SerialCounters[counter] = 0;
+                        foreach (string counter in node.SerialCounters.Keys.ToList())
+                        {
+                            node.SerialCounters[counter] = 0;
+                        }
                     }
                     break;
                 case SettUft_TableTruncateFunc f:
