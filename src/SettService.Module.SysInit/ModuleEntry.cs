@@ -817,7 +817,7 @@ namespace SettService.Module.SysInit
                     if (param.SubFlowInfoList[i].SubFlowId.StartsWith("UFTDataToDB"))
                     {
                         param.SubFlowInfoList.RemoveAt(i);
-                        break;
+                        i--;
                     }
                 }
             }

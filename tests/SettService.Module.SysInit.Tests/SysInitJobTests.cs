@@ -59,13 +59,13 @@ namespace SettService.Module.SysInit.Tests
         public void PlanHasLicenceNodeCleanUpArgInitAndDateUpdateInOrder()
         {
             FlowRun run = TestHost.Run(TestHost.Settings());
-            FlowRun emptyUft = TestHost.Run(TestHost.Settings(settings =>
+            FlowRun emptyUft = TestHost.Engine(TestHost.Settings(settings =>
             {
                 foreach (UftNode node in settings.BackEnd.Nodes.Values)
                 {
                     node.Tables.Clear();
                 }
-            }));
+            }), new UftDataToDBModule()).RunFlow(ModuleEntry.CurrentFlow, "{}");
 
             Assert.Equal(new[]
             {

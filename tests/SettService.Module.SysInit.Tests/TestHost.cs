@@ -82,11 +82,66 @@ namespace SettService.Module.SysInit.Tests
             return engine.RunSubFlow(engine.RunFlow(ModuleEntry.CurrentFlow, "{}").Flow, info);
         }
 
-        static FlowEngine Engine(HostSettings settings)
+        /// <summary>
+        /// 引擎安装真实的 ModuleEntry，再安装同一流程上的其他模块
+        /// </summary>
+        public static FlowEngine Engine(HostSettings settings, params FlowBusinModuleInstallerBase[] otherModules)
         {
             var engine = new FlowEngine(settings, TextWriter.Null);
             engine.Install(new ModuleEntry());
+            foreach (FlowBusinModuleInstallerBase module in otherModules)
+            {
+                engine.Install(module);
+            }
             return engine;
+        }
+    }
+
+    /// <summary>
+    /// SysInit 流程上的另一模块：每个清算节点计划一个 UFTDataToDB 子流程
+    /// </summary>
+    class UftDataToDBModule : FlowBusinModuleInstallerBase
+    {
+        protected override void Init(IObjectInstallContext installContext)
+        {
+        }
+
+        protected override IReadOnlyList<IGetSubFlowInfoMethodObject> GetGetSubFlowInfoMethodList()
+        {
+            var methodInfo = new GetSubFlowInfoMethodObject();
+            methodInfo.FlowId = ModuleEntry.CurrentFlow;
+            methodInfo.Method = param => param.SettNodeService.GetAllValidNodeList().Select(node =>
+            {
+                var subFlow = new SubFlowInfo { FlowId = ModuleEntry.CurrentFlow, SubFlowId = "UFTDataToDB_<" + node.NodeId + ">" };
+                subFlow.AddDependSubFlow("许可证校验");
+                return (ISubFlowInfo)subFlow;
+            }).ToList();
+            return new[] { methodInfo };
+        }
+
+        protected override IReadOnlyList<ICreateFlowStartInfoMethodObject> GetCreateFlowStartInfoMethodList()
+        {
+            return Array.Empty<ICreateFlowStartInfoMethodObject>();
+        }
+
+        protected override IReadOnlyList<ICheckFlowMethodObject> GetCheckFlowMethodList()
+        {
+            return Array.Empty<ICheckFlowMethodObject>();
+        }
+
+        protected override IReadOnlyList<IPrepareFlowMethodObject> GetPrepareFlowMethodList()
+        {
+            return Array.Empty<IPrepareFlowMethodObject>();
+        }
+
+        protected override IReadOnlyList<IGetSubFlowInfoFinishedMethodObject> GetGetSubFlowInfoFinishedMethodList()
+        {
+            return Array.Empty<IGetSubFlowInfoFinishedMethodObject>();
+        }
+
+        protected override IReadOnlyList<ICreateSubFlowMethodObject> GetCreateSubFlowMethodList()
+        {
+            return Array.Empty<ICreateSubFlowMethodObject>();
         }
     }
 }
