@@ -117,11 +117,11 @@ namespace SettService.Module.SysInit
             methodInfo.Method = GetSubFlowInfoFinished;
             methodList.Add(methodInfo);
 
-            GetSubFlowInfoFinishedMethodObject methodInfo1 = new GetSubFlowInfoFinishedMethodObject();
-            methodInfo1.FlowId = CurrentFlow;
-            methodInfo1.Priority = -10000;
-            methodInfo1.Method = GetSubFlowInfoFinished_AtLast;
-            methodList.Add(methodInfo1);
+            GetSubFlowInfoFinishedMethodObject atLastMethodInfo = new GetSubFlowInfoFinishedMethodObject();
+            atLastMethodInfo.FlowId = CurrentFlow;
+            atLastMethodInfo.Priority = -10000;
+            atLastMethodInfo.Method = GetSubFlowInfoFinished_AtLast;
+            methodList.Add(atLastMethodInfo);
 
             return methodList;
         }
@@ -135,47 +135,47 @@ namespace SettService.Module.SysInit
             List<ICreateSubFlowMethodObject> subFlowList = new List<ICreateSubFlowMethodObject>();
 
             //配置子流程创建对象：许可证校验
-            CreateSubFlowConditionMethodObject subFlow1 = new CreateSubFlowConditionMethodObject();
-            subFlow1.FlowId = CurrentFlow;
-            subFlow1.Priority = 1;
-            subFlow1.Selector = param =>
+            CreateSubFlowConditionMethodObject subFlow = new CreateSubFlowConditionMethodObject();
+            subFlow.FlowId = CurrentFlow;
+            subFlow.Priority = 1;
+            subFlow.Selector = param =>
               {
                   return param.SubFlowInfo.SubFlowId == "许可证校验";
               };
-            subFlow1.Method = param =>
+            subFlow.Method = param =>
               {
                   return new SubFlow_许可证校验(param.Flow, param.SubFlowInfo);
               };
-            subFlowList.Add(subFlow1);
+            subFlowList.Add(subFlow);
 
-            subFlow1 = new CreateSubFlowConditionMethodObject();
-            subFlow1.FlowId = CurrentFlow;
-            subFlow1.Priority = 1;
-            subFlow1.Selector = param =>
+            subFlow = new CreateSubFlowConditionMethodObject();
+            subFlow.FlowId = CurrentFlow;
+            subFlow.Priority = 1;
+            subFlow.Selector = param =>
             {
                 return param.SubFlowInfo.SubFlowId.IndexOf("SettUFTInit_") == 0;
             };
-            subFlow1.Method = param =>
+            subFlow.Method = param =>
             {
                 return new SubFlow_SettUFTInit(param.Flow, param.SubFlowInfo);
             };
-            subFlowList.Add(subFlow1);
+            subFlowList.Add(subFlow);
 
-            subFlow1 = new CreateSubFlowConditionMethodObject();
-            subFlow1.FlowId = CurrentFlow;
-            subFlow1.Priority = 1;
-            subFlow1.Selector = param =>
+            subFlow = new CreateSubFlowConditionMethodObject();
+            subFlow.FlowId = CurrentFlow;
+            subFlow.Priority = 1;
+            subFlow.Selector = param =>
               {
                   return param.SubFlowInfo.SubFlowId == SubFlowId_SettArgInit;
               };
-            subFlow1.Method = param =>
+            subFlow.Method = param =>
               {
                   return new SubFlow_SettArgInit(param.Flow, param.SubFlowInfo);
               };
-            subFlowList.Add(subFlow1);
+            subFlowList.Add(subFlow);
 
             //配置子流程创建对象:清算日期更新
-            CreateSubFlowConditionMethodObject subFlow = new CreateSubFlowConditionMethodObject();
+            subFlow = new CreateSubFlowConditionMethodObject();
             subFlow.FlowId = CurrentFlow;
             subFlow.Priority = 1;
             subFlow.Selector = param =>
@@ -381,24 +381,24 @@ namespace SettService.Module.SysInit
         {
             checkMsg = string.Empty;
 
-            SysInitStatusCheckFunc stepModeFunc = new SysInitStatusCheckFunc();
-            stepModeFunc.Owner = flowConfigInfo;
-            stepModeFunc.TimeOut = 60000;
-            stepModeFunc.IsShowErrorLog = false;
-            stepModeFunc.Request.InitDate = initDate;
-            stepModeFunc.Execute(t2Context, pubInfo);
+            SysInitStatusCheckFunc statusCheckFunc = new SysInitStatusCheckFunc();
+            statusCheckFunc.Owner = flowConfigInfo;
+            statusCheckFunc.TimeOut = 60000;
+            statusCheckFunc.IsShowErrorLog = false;
+            statusCheckFunc.Request.InitDate = initDate;
+            statusCheckFunc.Execute(t2Context, pubInfo);
 
-            if (stepModeFunc.ReturnCode == 0)
+            if (statusCheckFunc.ReturnCode == 0)
             {
                 return SysInitStatusCheckResult.Success;
             }
-            else if (stepModeFunc.ReturnCode == 300508)
+            else if (statusCheckFunc.ReturnCode == 300508)
             {
                 return SysInitStatusCheckResult.IsInited;
             }
             else
             {
-                checkMsg = "初始化状态检查失败(目标日期" + initDate.ToString() + ")：" + stepModeFunc.ErrorInfo;
+                checkMsg = "初始化状态检查失败(目标日期" + initDate.ToString() + ")：" + statusCheckFunc.ErrorInfo;
                 return SysInitStatusCheckResult.Failed;
             }
         }
@@ -426,8 +426,8 @@ namespace SettService.Module.SysInit
 
             Task.WaitAll(taskList.ToArray());
 
-            char m_settSystemMode = param.Flow.SettSystemMode;
-            bool isStandard = SettSystemMode.IsStandard(m_settSystemMode);
+            char settSystemMode = param.Flow.SettSystemMode;
+            bool isStandard = SettSystemMode.IsStandard(settSystemMode);
             bool existSysClearFlow = HaveFlow_Sysclear(param.Flow.ConfigInfo);
 
             try
@@ -503,7 +503,7 @@ namespace SettService.Module.SysInit
             }
 
             string stepStatusMsg = string.Empty;
-            if (isStandard && m_settSystemMode != '2' && existSysClearFlow)
+            if (isStandard && settSystemMode != '2' && existSysClearFlow)
             {
                 if (targetInitDate > sysArg.InitDate
                     && !CheckCurrDateFlowFinished(sysArg.InitDate, param.Flow.ConfigInfo, this.T2Context, param.Flow.PubInfo, out stepStatusMsg))
@@ -534,17 +534,17 @@ namespace SettService.Module.SysInit
             }
 
             //初始化账号缓存信息
-            IReadOnlyList<IFlowConfigInfo> dataAssign_FlowConfigs = param.Flow.ConfigInfo.FlowConfigProvider.GetFlowConfigInfoList(SecuDataDeal);
+            IReadOnlyList<IFlowConfigInfo> dataDealFlowConfigs = param.Flow.ConfigInfo.FlowConfigProvider.GetFlowConfigInfoList(SecuDataDeal);
 
-            if (dataAssign_FlowConfigs.Count > 0)
+            if (dataDealFlowConfigs.Count > 0)
             {
-                List<SettAcctController> settAcctCollection = new List<SettAcctController>(dataAssign_FlowConfigs.Count);
-                int count = dataAssign_FlowConfigs.Count;
+                List<SettAcctController> settAcctCollection = new List<SettAcctController>(dataDealFlowConfigs.Count);
+                int count = dataDealFlowConfigs.Count;
                 for (int i = 0; i < count; ++i)
                 {
-                    SettAcctController settAcctManager = new SettAcctController(GetFlowCustomConfig(dataAssign_FlowConfigs[i], param.Flow.PubInfo),
+                    SettAcctController settAcctManager = new SettAcctController(GetFlowCustomConfig(dataDealFlowConfigs[i], param.Flow.PubInfo),
                         new char[] { '6' });
-                    if (!settAcctManager.LoadAcctToDB(param.Flow, dataAssign_FlowConfigs[i]))
+                    if (!settAcctManager.LoadAcctToDB(param.Flow, dataDealFlowConfigs[i]))
                     {
                         var logItem = LogFactory.CreateNewLog(LogCategory.Flow);
                         logItem.Level = LogLevel.Error;
@@ -672,9 +672,9 @@ namespace SettService.Module.SysInit
         {
             IFlowGlobalInfo flowGlobalInfo = param.FlowConfigInfo.FlowConfigProvider.GlobalInfo;
             int initDate = flowGlobalInfo.InitDate;
-            char m_settSystemMode = flowGlobalInfo.SettSystemMode;
+            char settSystemMode = flowGlobalInfo.SettSystemMode;
 
-            bool isStandard = SettSystemMode.IsStandard(m_settSystemMode);
+            bool isStandard = SettSystemMode.IsStandard(settSystemMode);
             bool existSysClearFlow = HaveFlow_Sysclear(param.FlowConfigInfo);
 
             int targetInitDate = 0;
@@ -707,7 +707,7 @@ namespace SettService.Module.SysInit
 
             string stepStatusMsg = string.Empty;
             SysInitStatusCheckResult sysInitStatusCheckResult = SysInitStatusCheckResult.Success;
-            if (isStandard && m_settSystemMode != '2' && existSysClearFlow)
+            if (isStandard && settSystemMode != '2' && existSysClearFlow)
             {
                 sysInitStatusCheckResult = CheckSysInitStatus(targetInitDate, param.FlowConfigInfo, this.T2Context, param.PubInfo, out stepStatusMsg);
             }
@@ -822,32 +822,32 @@ namespace SettService.Module.SysInit
                 }
             }
 
-            IEnumerable<string> upGroupSubFlowIdCollection1 = param.SubFlowInfoCollection.
+            IEnumerable<string> upGroupSubFlowIdCollection = param.SubFlowInfoCollection.
                 Where(item => item.SubFlowId != "AutoSettCheckAfter" &&
                       item.SubFlowId != "AutoGenAtEndSubFlow" &&
                       !item.SubFlowId.StartsWith("UFTDataToDB")).Select(item => item.SubFlowId);
 
             #region 清算参数初始化
-            SubFlowInfo subFlow1 = new SubFlowInfo();
-            subFlow1.FlowId = CurrentFlow;
-            subFlow1.SubFlowId = SubFlowId_SettArgInit;
-            subFlow1.Caption = "清算参数初始化";
-            subFlow1.GroupName = subFlow1.SubFlowId;
-            subFlow1.Param = subFlow.Param;
-            subFlow1.AddDependSubFlow(upGroupSubFlowIdCollection1);
-            param.SubFlowInfoList.Add(subFlow1);
+            SubFlowInfo settArgInitSubFlow = new SubFlowInfo();
+            settArgInitSubFlow.FlowId = CurrentFlow;
+            settArgInitSubFlow.SubFlowId = SubFlowId_SettArgInit;
+            settArgInitSubFlow.Caption = "清算参数初始化";
+            settArgInitSubFlow.GroupName = settArgInitSubFlow.SubFlowId;
+            settArgInitSubFlow.Param = subFlow.Param;
+            settArgInitSubFlow.AddDependSubFlow(upGroupSubFlowIdCollection);
+            param.SubFlowInfoList.Add(settArgInitSubFlow);
             #endregion 清算参数初始化
 
             #region 清算日期更新
-            SubFlowInfo subFlow2 = new SubFlowInfo();
-            subFlow2.FlowId = CurrentFlow;
-            subFlow2.SubFlowId = "SettDateUpdate";
-            subFlow2.Caption = "清算日期更新";
-            subFlow2.GroupName = subFlow2.SubFlowId;
-            subFlow2.Param = subFlow.Param;
-            subFlow2.AddDependSubFlow(SubFlowId_SettArgInit);
-            subFlow2.AddDependSubFlow("UFTDataToDB");
-            param.SubFlowInfoList.Add(subFlow2);
+            SubFlowInfo settDateUpdateSubFlow = new SubFlowInfo();
+            settDateUpdateSubFlow.FlowId = CurrentFlow;
+            settDateUpdateSubFlow.SubFlowId = "SettDateUpdate";
+            settDateUpdateSubFlow.Caption = "清算日期更新";
+            settDateUpdateSubFlow.GroupName = settDateUpdateSubFlow.SubFlowId;
+            settDateUpdateSubFlow.Param = subFlow.Param;
+            settDateUpdateSubFlow.AddDependSubFlow(SubFlowId_SettArgInit);
+            settDateUpdateSubFlow.AddDependSubFlow("UFTDataToDB");
+            param.SubFlowInfoList.Add(settDateUpdateSubFlow);
             #endregion 清算日期更新
 
             return true;
