@@ -247,9 +247,6 @@ namespace SettService.Module.SysInit
 
             Task.WaitAll(taskList.ToArray());
 
-            bool isStandard = SettSystemMode.IsStandard(param.Flow.SettSystemMode);
-            bool existSysClearFlow = HaveFlow_Sysclear(param.Flow.ConfigInfo);
-
             int targetInitDate = 0;
             if (param.Flow.StartInfo is FlowStartInfo_SysInit startInfo)
             {
@@ -758,7 +755,6 @@ namespace SettService.Module.SysInit
             #endregion 许可证校验
 
             #region 内存清算清理（节点）
-            List<string> sysInitSubFlowIdNodeList = new List<string>();
             if (!subFlowParam.UFTIsEmpty)
             {
                 foreach (ISettNodeInfo nodeInfo in settNodeList)
@@ -779,8 +775,6 @@ namespace SettService.Module.SysInit
                         subFlow.AddDependSubFlow("SystemInit");
                     }
                     subFlowList.Add(subFlow);
-
-                    sysInitSubFlowIdNodeList.Add(subFlow.SubFlowId);
                 }
             }
             #endregion 内存清算清理（节点）
