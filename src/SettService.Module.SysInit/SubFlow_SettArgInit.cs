@@ -39,15 +39,15 @@ namespace SettService.Module.SysInit
                     List<T2FuncBase> funcList = new List<T2FuncBase>();
                     for (int pos = 1; pos <= 50; pos++)
                     {
-                        var secuInitFunc = new SettArg_在途数据清理_Func();
-                        secuInitFunc.Owner = Info;
-                        secuInitFunc.TimeOut = 300000;
-                        secuInitFunc.Request.InitDate = Param.TargetInitDate;
-                        secuInitFunc.Request.BatchNo = FlowContext.BatchNo;
-                        secuInitFunc.Request.Pos = pos;
-                        secuInitFunc.Request.SettSystemType = FlowContext.SettSystemType;
-                        secuInitFunc.Request.SettSystemMode = FlowContext.SettSystemMode;
-                        funcList.Add(secuInitFunc);
+                        var inTransitClearFunc = new SettArg_在途数据清理_Func();
+                        inTransitClearFunc.Owner = Info;
+                        inTransitClearFunc.TimeOut = 300000;
+                        inTransitClearFunc.Request.InitDate = Param.TargetInitDate;
+                        inTransitClearFunc.Request.BatchNo = FlowContext.BatchNo;
+                        inTransitClearFunc.Request.Pos = pos;
+                        inTransitClearFunc.Request.SettSystemType = FlowContext.SettSystemType;
+                        inTransitClearFunc.Request.SettSystemMode = FlowContext.SettSystemMode;
+                        funcList.Add(inTransitClearFunc);
                     }
 
                     AddFuncList(stage, funcList);
